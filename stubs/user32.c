@@ -4,6 +4,7 @@
  * window's children. With no DISPLAY there are no windows. Not the real Windows library. */
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
+#include <X11/Xutil.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -48,7 +49,7 @@ int IsWindowVisible(intptr_t hWnd)
     return d && XGetWindowAttributes(d, (Window)hWnd, &attrs) && attrs.map_state == IsViewable;
 }
 
-/* Reads a property of 8-bit items; the caller frees the result with XFree. */
+/* Reads a window property; the caller frees the result with XFree. */
 static unsigned char *get_property(Window w, const char *name, Atom type, unsigned long *length)
 {
     Atom actual;
@@ -63,16 +64,23 @@ static unsigned char *get_property(Window w, const char *name, Atom type, unsign
     return data;
 }
 
-/* The title, _NET_WM_NAME (UTF-8) or else WM_NAME, as UTF-16 into out (when it is not NULL,
- * at most max units); returns the number of UTF-16 units. */
+/* The title, _NET_WM_NAME (UTF-8) or else WM_NAME converted from its encoding to UTF-8, as
+ * UTF-16 into out (when it is not NULL, at most max units); returns the number of UTF-16 units. */
 static int window_title(intptr_t hWnd, uint16_t *out, int max)
 {
     unsigned long length, i;
-    int units = 0;
+    int units = 0, count = 0;
+    char **list = NULL;
+    XTextProperty prop;
     Display *d = get_display();
     unsigned char *s = d ? get_property((Window)hWnd, "_NET_WM_NAME", XInternAtom(d, "UTF8_STRING", False), &length) : NULL;
-    if (!s) s = get_property((Window)hWnd, "WM_NAME", AnyPropertyType, &length);
+    if (!s && d && XGetWMName(d, (Window)hWnd, &prop))
+    {
+        if (Xutf8TextPropertyToTextList(d, &prop, &list, &count) >= Success && count > 0) s = (unsigned char *)list[0];
+        XFree(prop.value);
+    }
     if (!s) return 0;
+    length = strlen((char *)s);
     for (i = 0; i < length; )
     {
         unsigned long c = s[i++];
@@ -92,7 +100,8 @@ static int window_title(intptr_t hWnd, uint16_t *out, int max)
             units++;
         }
     }
-    XFree(s);
+    if (list) XFreeStringList(list);
+    else XFree(s);
     return units;
 }
 
