@@ -72,9 +72,11 @@ static int window_title(intptr_t hWnd, uint16_t *out, int max)
     int units = 0, count = 0;
     char **list = NULL;
     XTextProperty prop;
+    unsigned char *s;
     Display *d = get_display();
-    unsigned char *s = d ? get_property((Window)hWnd, "_NET_WM_NAME", XInternAtom(d, "UTF8_STRING", False), &length) : NULL;
-    if (!s && d && XGetWMName(d, (Window)hWnd, &prop))
+    if (!d) return 0;
+    s = get_property((Window)hWnd, "_NET_WM_NAME", XInternAtom(d, "UTF8_STRING", False), &length);
+    if (!s && XGetWMName(d, (Window)hWnd, &prop))
     {
         if (Xutf8TextPropertyToTextList(d, &prop, &list, &count) >= Success && count > 0) s = (unsigned char *)list[0];
         XFree(prop.value);
