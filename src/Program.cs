@@ -200,6 +200,8 @@ namespace ConsentFormAutoCloser
                 }
                 catch (Exception ex)
                 {
+                    // LogFile is anchored here too; Path.Combine keeps it unchanged if it was already read.
+                    _config.LogFile = Path.Combine(baseDir, _config.LogFile);
                     Log("WARN", "解析設定檔失敗，使用預設值: " + ex.Message);
                 }
             }

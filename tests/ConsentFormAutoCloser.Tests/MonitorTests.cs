@@ -231,6 +231,9 @@ namespace ConsentFormAutoCloser.Tests
             Assert.Contains("最近日誌 (ConsentFormAutoCloser.log)", status);
             Assert.Contains("[WARN] 解析設定檔失敗，使用預設值", status);
             Assert.False(File.Exists(LogFile));
+            // The default log is then kept in the exe folder, not the working directory.
+            Assert.False(File.Exists(Path.Combine(_dir, "ConsentFormAutoCloser.log")));
+            Assert.Contains("解析設定檔失敗", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ConsentFormAutoCloser.log")));
         }
 
         [Fact]
