@@ -226,6 +226,8 @@ namespace ConsentFormAutoCloser.Tests
 
             // CheckIntervalMilliseconds is read after ProcessName and before LogFile.
             string config = WriteConfig("\"CheckIntervalMilliseconds\": 99999999999");
+            string exeFolderLog = Path.Combine(AppContext.BaseDirectory, "ConsentFormAutoCloser.log");
+            File.Delete(exeFolderLog);
             string status = Run("-Status", "-ConfigFile", config);
             Assert.Contains("[同意書系統] " + _processName + ".exe 目前未開啟 (IDLE)", status);
             Assert.Contains("最近日誌 (ConsentFormAutoCloser.log)", status);
@@ -233,7 +235,7 @@ namespace ConsentFormAutoCloser.Tests
             Assert.False(File.Exists(LogFile));
             // The default log is then kept in the exe folder, not the working directory.
             Assert.False(File.Exists(Path.Combine(_dir, "ConsentFormAutoCloser.log")));
-            Assert.Contains("解析設定檔失敗", File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "ConsentFormAutoCloser.log")));
+            Assert.Contains("解析設定檔失敗", File.ReadAllText(exeFolderLog));
         }
 
         [Fact]
