@@ -125,8 +125,7 @@ int GetWindowText(intptr_t hWnd, uint16_t *lpString, int nMaxCount)
 unsigned GetWindowThreadProcessId(intptr_t hWnd, unsigned *lpdwProcessId)
 {
     unsigned long length;
-    Display *d = get_display();
-    unsigned char *data = d ? get_property((Window)hWnd, "_NET_WM_PID", XA_CARDINAL, &length) : NULL;
+    unsigned char *data = get_property((Window)hWnd, "_NET_WM_PID", XA_CARDINAL, &length);
     *lpdwProcessId = data && length > 0 ? (unsigned)*(unsigned long *)data : 0;
     if (data) XFree(data);
     return 0;
