@@ -156,7 +156,7 @@ namespace ConsentFormAutoCloser
             // The mutex is requested already owned and stays held for as long as the using block
             // runs, which is the whole monitor loop. A second copy sees createdNew false and
             // exits.
-            using (System.Threading.Mutex mutex = new System.Threading.Mutex(true, mutexName, out createdNew))
+            using (Mutex mutex = new Mutex(true, mutexName, out createdNew))
             {
                 if (!createdNew)
                 {
@@ -765,15 +765,15 @@ namespace ConsentFormAutoCloser
                 GC.WaitForPendingFinalizers();
                 // Passing -1 for both sizes asks Windows to trim this process's working set. This
                 // is done only at idle transitions, after a GC has freed what it can.
-                SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, -1, -1);
+                SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
             }
             catch {}
         }
 
         private static void StopExistingInstances()
         {
-            int myPid = System.Diagnostics.Process.GetCurrentProcess().Id;
-            Process[] procs = System.Diagnostics.Process.GetProcesses();
+            int myPid = Process.GetCurrentProcess().Id;
+            Process[] procs = Process.GetProcesses();
             int count = 0;
             foreach (var p in procs)
             {
@@ -810,8 +810,8 @@ namespace ConsentFormAutoCloser
             Console.WriteLine("   TELMEREL ConsentForm 自動關閉監控系統 - 狀態檢查 (原生 WinExe)");
             Console.WriteLine("============================================================");
 
-            int myPid = System.Diagnostics.Process.GetCurrentProcess().Id;
-            Process[] procs = System.Diagnostics.Process.GetProcessesByName("ConsentFormAutoCloser");
+            int myPid = Process.GetCurrentProcess().Id;
+            Process[] procs = Process.GetProcessesByName("ConsentFormAutoCloser");
             List<Process> otherProcs = new List<Process>();
             foreach (Process p in procs)
             {
